@@ -1,0 +1,36 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Updater.Library
+{
+    public class PrerequisiteChecker
+    {
+        public static bool Check(string destinationFolder)
+        {
+            if (ConfigManager.Config == null || String.IsNullOrEmpty(ConfigManager.Config.ProductName))
+                return false;
+
+            var prerequisitesScriptPath = Path.Combine(
+                destinationFolder,
+                ConstStrings.PrerequisitesScriptFile);
+
+            if (!File.Exists(prerequisitesScriptPath))
+            {
+                Logger.Log($"no prerequisite file found, file {prerequisitesScriptPath}");
+                return false;
+            }
+
+            var proc = new ProcessStartInfo("powershell.exe", " -ExecutionPolicy Bypass -File \"" + prerequisitesScriptPath + "\"")
+            {
+                UseShellExecute = true,
+                Verb = "runas"
+            };
+            
+            var processStart = Process.Start(proc);
+
+            processStart.WaitForExit();
+            return processStart.ExitCode == 0;
+        }
+    }
+}
