@@ -102,7 +102,7 @@ namespace Updater.Library
                 return false;
             }
 
-            return true;
+            return Config != null;
 
         }
 
