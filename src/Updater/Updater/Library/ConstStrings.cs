@@ -10,6 +10,8 @@ namespace Updater.Library
 
         public const string PrerequisitesScriptFile = "install_prerequisites.ps1";
 
+        public const string UninstallRegistryKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+
         public const string ConfigJsonDownloadBaseUrl = "DownloadBaseUrl";
         public const string ConfigJsonInstallationPath = "InstallationPath";
         public const string ConfigJsonProductName = "ProductName";
