@@ -16,7 +16,7 @@ namespace Updater.Library
                 {
                     using (var subKey = uninstallKey.OpenSubKey(subKeyName))
                     {
-                        if (subKey == null || (string)subKey.GetValue("DisplayName") != productName)
+                        if ((string)subKey.GetValue("DisplayName") != productName)
                             continue;
 
                         var uninstallString = (string)subKey.GetValue("UninstallString");
