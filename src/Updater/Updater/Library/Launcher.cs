@@ -24,7 +24,7 @@ namespace Updater.Library
                 return false;
             }
 
-            Process.Start(dorterixWebInstallerExe);
+            Process.Start(dorterixWebInstallerExe)?.Dispose();
             return true;
         }
 

@@ -27,10 +27,10 @@ namespace Updater.Library
                 {
                     if (!createWindow && !useShellExecute)
                     {
-                        p.BeginErrorReadLine();
-                        p.BeginOutputReadLine();
                         p.OutputDataReceived += (object sender, DataReceivedEventArgs e) => {   Logger.Log(e.Data); };
                         p.ErrorDataReceived += (object sender, DataReceivedEventArgs e) => {   Logger.Log(e.Data); };
+                        p.BeginErrorReadLine();
+                        p.BeginOutputReadLine();
                     }
                     
                     p.WaitForExit();
