@@ -68,7 +68,7 @@ namespace Updater.Tests
             }
         }
 
-        private void Serve(string version, byte[] zip)
+        private void Serve(string version, byte[] zip, bool chunked = false)
         {
             _files["manifest.json"] = Encoding.UTF8.GetBytes("{ \"version\": \"" + version + "\" }");
             if (zip != null)
@@ -83,11 +83,13 @@ namespace Updater.Tests
                 {
                     var context = _listener.GetContext();
                     var name = Path.GetFileName(context.Request.Url.AbsolutePath);
-                    _requests.Add(name);
+                    _requests.Add(context.Request.Url.AbsolutePath);
                     byte[] content;
                     if (_files.TryGetValue(name, out content))
                     {
-                        context.Response.ContentLength64 = content.Length;
+                        context.Response.SendChunked = chunked;
+                        if (!chunked)
+                            context.Response.ContentLength64 = content.Length;
                         context.Response.OutputStream.Write(content, 0, content.Length);
                     }
                     else
@@ -99,12 +101,15 @@ namespace Updater.Tests
             });
         }
 
-        [Fact]
-        public void NewVersionIsUnzippedRecordedPreparedAndStarted()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NewVersionIsUnzippedRecordedPreparedAndStarted(bool chunked)
         {
-            Serve("1.0", Release(true, true));
+            Serve("1.0", Release(true, true), chunked);
 
             Assert.True(Update());
+            Assert.Contains("/releases/TestProduct_v1.0.zip", _requests);
             Assert.True(File.Exists(Path.Combine(VersionFolder("1.0"), "TestProduct.exe")));
             Assert.Contains("\"currentVersion\":  \"1.0\"", File.ReadAllText(LatestJson));
             Assert.True(File.Exists(Path.Combine(VersionFolder("1.0"), "prerequisites.mark")));
@@ -117,7 +122,18 @@ namespace Updater.Tests
             Serve("1.0", Release(true, true));
 
             Assert.True(Update());
-            Assert.Equal(new[] { "manifest.json" }, _requests);
+            Assert.Equal(new[] { "/manifest.json" }, _requests);
+        }
+
+        [Fact]
+        public void ManifestWithoutVersionStartsLatestInstalledVersion()
+        {
+            Install("1.0");
+            Serve("1.0", null);
+            _files["manifest.json"] = Encoding.UTF8.GetBytes("{}");
+
+            Assert.True(Update());
+            Assert.Equal(new[] { "/manifest.json" }, _requests);
         }
 
         [Fact]
@@ -126,6 +142,12 @@ namespace Updater.Tests
             Install("1.0");
 
             Assert.True(Update());
+        }
+
+        [Fact]
+        public void UnreachableServerWithNothingInstalledFails()
+        {
+            Assert.False(Update());
         }
 
         [Fact]
@@ -145,8 +167,11 @@ namespace Updater.Tests
         public void ManifestVersionWithoutZipFailsAndInstallsNothing()
         {
             Serve("2.0", null);
+            var output = new StringWriter();
+            Console.SetOut(output);
 
             Assert.False(Update());
+            Assert.Contains("Download failed", output.ToString());
             Assert.False(Directory.Exists(VersionFolder("2.0")));
             Assert.False(File.Exists(LatestJson));
         }
@@ -165,6 +190,23 @@ namespace Updater.Tests
             Serve("1.0", Release(true, false));
 
             Assert.True(Update());
+        }
+
+        [Fact]
+        public void PrerequisitesScriptThatCannotStartStillStartsProduct()
+        {
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
+            Serve("1.0", Release(true, true));
+
+            try
+            {
+                Assert.True(Update());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Updater.Library
                 return null;
             }
 
-            return $"{Config.DownloadBaseUrl}/releases/{Config.ProductName}_v{version}.zip";
+            return $"{Config.DownloadBaseUrl}releases/{Config.ProductName}_v{version}.zip";
         }
 
 
@@ -108,7 +108,11 @@ namespace Updater.Library
 
         public static string GetVersionFromLatestInstalled()
         {
-            var content = File.ReadAllText(GetCurrentVersionFileFullname(GetDestinationMainFolder()));
+            var filename = GetCurrentVersionFileFullname(GetDestinationMainFolder());
+            if (!File.Exists(filename))
+                return null;
+
+            var content = File.ReadAllText(filename);
 
             var version = GetSingleJsonValue(content, ConstStrings.CurrentVersion);
 

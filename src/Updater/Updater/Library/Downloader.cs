@@ -51,7 +51,7 @@ namespace Updater.Library
         private static string GetVersionFromJson(string res)
         {
             Match match = Regex.Match(res, "\"version\"\\s*:\\s*\"([^\"]+)\"");
-            return match.Groups[1].Value;
+            return match.Success ? match.Groups[1].Value : null;
         }
 
 
@@ -79,7 +79,8 @@ namespace Updater.Library
                     Console.SetCursorPosition(cursorLeft, cursorTop);
                 };
 
-                await client.StartDownload();
+                if (!await client.StartDownload())
+                    return null;
             }
 
             Logger.Log("---------  Download completed -----------");

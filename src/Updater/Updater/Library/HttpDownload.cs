@@ -23,7 +23,7 @@ namespace Updater.Library
             _destinationFilePath = destinationFilePath;
         }
 
-        public async Task StartDownload()
+        public async Task<bool> StartDownload()
         {
             _httpClient = new System.Net.Http.HttpClient() { Timeout = TimeSpan.FromDays(1) };
             _httpClient.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue
@@ -41,20 +41,23 @@ namespace Updater.Library
 
                     var totalBytes = response.Content.Headers.ContentLength;
 
-                    if (totalBytes == null || totalBytes <= 0)
-                        return;
+                    if (totalBytes <= 0)
+                        return false;
 
                     using (var contentStream = await response.Content.ReadAsStreamAsync())
-                        await ProcessContentStream(totalBytes.Value, contentStream);
+                        await ProcessContentStream(totalBytes, contentStream);
                 }
             }
             catch(Exception ex)
             {
                 Logger.Log($"StartDownload exception: {ex.Message}");
+                return false;
             }
+
+            return true;
         }
 
-        private async Task ProcessContentStream(long totalDownloadSize, Stream contentStream)
+        private async Task ProcessContentStream(long? totalDownloadSize, Stream contentStream)
         {
             long totalBytesRead = 0L;
             long readCount = 0L;
@@ -85,12 +88,12 @@ namespace Updater.Library
             }
         }
 
-        private void TriggerProgressChanged(long totalDownloadSize, long totalBytesRead)
+        private void TriggerProgressChanged(long? totalDownloadSize, long totalBytesRead)
         {
             if (ProgressChanged == null)
                 return;
 
-            double progressPercentage = Math.Round((double)totalBytesRead / totalDownloadSize * 100, 2);
+            double progressPercentage = totalDownloadSize.HasValue ? Math.Round((double)totalBytesRead / totalDownloadSize.Value * 100, 2) : 0;
 
             ProgressChanged(totalDownloadSize, totalBytesRead, progressPercentage);
         }

@@ -27,10 +27,18 @@ namespace Updater.Library
                 Verb = "runas"
             };
             
-            var processStart = Process.Start(proc);
+            try
+            {
+                var processStart = Process.Start(proc);
 
-            processStart.WaitForExit();
-            return processStart.ExitCode == 0;
+                processStart.WaitForExit();
+                return processStart.ExitCode == 0;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"prerequisite script not started, exception: {ex.Message}");
+                return false;
+            }
         }
     }
 }
