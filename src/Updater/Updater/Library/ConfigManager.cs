@@ -68,8 +68,7 @@ namespace Updater.Library
 
         public static string GetCurrentVersionFileFullname(string destinationFolder)
         {
-            var filename = "latest.json";
-            return Path.Combine(destinationFolder, filename);
+            return Path.Combine(destinationFolder, ConstStrings.CurrentVersionFileName);
         }
 
         public static async Task<bool> LoadConfiguration(Assembly assembly, string resourceNamespace)

@@ -50,7 +50,7 @@ namespace Updater.Library
 
         private static string GetVersionFromJson(string res)
         {
-            Match match = Regex.Match(res, "\"version\"\\s*:\\s*\"([^\"]+)\"");
+            Match match = Regex.Match(res, jsonFindRegex);
             return match.Success ? match.Groups[1].Value : null;
         }
 
