@@ -115,10 +115,6 @@ namespace Updater.Library
 
             var version = GetSingleJsonValue(content, ConstStrings.CurrentVersion);
 
-            if (version == null)
-                version = null;
-
-            
             return version;
         }
 
