@@ -1,4 +1,3 @@
-using IWshRuntimeLibrary;
 using Updater.Library;
 
 namespace Updater
@@ -7,7 +6,7 @@ namespace Updater
     {
         static void Main(string[] args)
         {
-            var result = AutoUpdaterMain.Update(typeof(Program), "Updater.Config.json").Result;
+            AutoUpdaterMain.Update(typeof(Program), "Updater.Config.json").Wait();
         }
     }
 }

@@ -51,7 +51,7 @@ namespace Updater.Library
 
             ConfigManager.SetLatestVersion(version);
 
-            var uninstallResult = ClickOnceUninstaller.Uninstall(ConfigManager.Config.ProductName);
+            ClickOnceUninstaller.Uninstall(ConfigManager.Config.ProductName);
             PrerequisiteChecker.Check(destinationFolder);
 
             return Launcher.ExecuteProcess(destinationFolder);
