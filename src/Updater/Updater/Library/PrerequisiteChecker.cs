@@ -21,7 +21,7 @@ namespace Updater.Library
                 return false;
             }
 
-            var proc = new ProcessStartInfo("powershell.exe", " -ExecutionPolicy Bypass -File \"" + prerequisitesScriptPath + "\"")
+            var startInfo = new ProcessStartInfo("powershell.exe", " -ExecutionPolicy Bypass -File \"" + prerequisitesScriptPath + "\"")
             {
                 UseShellExecute = true,
                 Verb = "runas"
@@ -29,10 +29,10 @@ namespace Updater.Library
             
             try
             {
-                var processStart = Process.Start(proc);
+                var process = Process.Start(startInfo);
 
-                processStart.WaitForExit();
-                return processStart.ExitCode == 0;
+                process.WaitForExit();
+                return process.ExitCode == 0;
             }
             catch (Exception ex)
             {
