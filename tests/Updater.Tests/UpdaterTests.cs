@@ -167,10 +167,18 @@ namespace Updater.Tests
         public void ManifestVersionWithoutZipFailsAndInstallsNothing()
         {
             Serve("2.0", null);
+            var stdout = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
 
-            Assert.False(Update());
+            try
+            {
+                Assert.False(Update());
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
             Assert.Contains("Download failed", output.ToString());
             Assert.False(Directory.Exists(VersionFolder("2.0")));
             Assert.False(File.Exists(LatestJson));
